@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Text;
+using System.Windows.Forms;
 
 namespace LFPUpdate
 {
@@ -57,5 +58,14 @@ namespace LFPUpdate
 		
 		}
 
+	}
+
+	internal static class Program
+	{
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new LFPUpgForm());
+		}
 	}
 }
