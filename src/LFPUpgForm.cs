@@ -189,26 +189,32 @@ namespace LFPUpdate
 					System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
 
 					backgroundWorker.ReportProgress(0, "Upgrading...");
-					// Read data from the file until end of file.
-					do
+					try
 					{
-						// At end of file Read returns 0. That pass writes zero bytes and reports
-						// 100 before the loop ends.
-						iRead = br.Read(buffer, 0, BUFFER_SIZE);
-						stylus.Write(buffer, iRead);
-						// Stream data to the printer
+						// Read data from the file until end of file.
+						do
+						{
+							// At end of file Read returns 0. That pass writes zero bytes and reports
+							// 100 before the loop ends.
+							iRead = br.Read(buffer, 0, BUFFER_SIZE);
+							stylus.Write(buffer, iRead);
+							// Stream data to the printer
 
-						total += iRead; // Update progress
+							total += iRead; // Update progress
 
-						// The product is taken in long before dividing so the percentage is not
-						// floored to 0. For a 10000-byte file, after 4096 bytes this gives
-						// 100*4096/10000 = 40.
-						backgroundWorker.ReportProgress((int)(100*total/(fs.Length)), "Upgrading...");
-					}while (iRead > 0);
-					// If end of file was reached, no more writing is required.
-				
-					backgroundWorker.ReportProgress(0, "Ready");
-					br.Close();	// Close file.
+							// The product is taken in long before dividing so the percentage is not
+							// floored to 0. For a 10000-byte file, after 4096 bytes this gives
+							// 100*4096/10000 = 40. An empty file gives 0.
+							backgroundWorker.ReportProgress((int)(100*total/Math.Max(fs.Length, 1)), "Upgrading...");
+						}while (iRead > 0);
+						// If end of file was reached, no more writing is required.
+					
+						backgroundWorker.ReportProgress(0, "Ready");
+					}
+					finally
+					{
+						br.Close();	// Close file.
+					}
 				}
 				else
 
@@ -232,10 +238,10 @@ namespace LFPUpdate
 			e.Result = UpgradeFirmwareFile(worker,e);
 
 			if ((int)e.Result == 2)
-				txtBoxErr.Text = errFile;
+				this.Invoke((MethodInvoker)delegate { txtBoxErr.Text = errFile; });
 
 			if ((int)e.Result == 1)
-				txtBoxErr.Text = stylus.NAME + " " + errPrnName;
+				this.Invoke((MethodInvoker)delegate { txtBoxErr.Text = stylus.NAME + " " + errPrnName; });
 		}
 
 		private void backgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)

@@ -29,11 +29,12 @@ namespace LFPUpdate
 		/// </summary>
 		public bool InitTable()
 		{
+			StreamReader sr = null;
 			try
 			{
 				string section = "";
 				
-				StreamReader sr = new StreamReader("TConfig.txt", Encoding.GetEncoding("ISO-8859-1")); 
+				sr = new StreamReader("TConfig.txt", Encoding.GetEncoding("ISO-8859-1")); 
 
 				string lineText;
 				while ((lineText = sr.ReadLine()) != null)    
@@ -51,6 +52,8 @@ namespace LFPUpdate
 			}
 			catch
 			{
+				if (sr != null)
+					sr.Close();
 				return false;
 			}
 

@@ -102,11 +102,13 @@ namespace LFPUpdate
 			}
 		}
 		/// <summary>
-		/// Only the first iRead bytes of buffer are sent.
+		/// Only the first iRead bytes of buffer are sent. Throws IOException when the printer does
+		/// not take them.
 		/// </summary>
 		public void Write(byte[] buffer, int iRead)
 		{
-			EPWriteComm(hPrn,buffer,iRead);
+			if (EPWriteComm(hPrn,buffer,iRead) != 0)
+				throw new System.IO.IOException();
 		}
 	} 
 }

@@ -7,7 +7,8 @@ using Xunit;
 namespace LFPUpdate.Tests
 {
 	// Each test runs in a temporary current directory, with the printer stand-in of
-	// stubs/EPComDll.c set through EPCOM_DEVICE_ID and EPCOM_OUTPUT.
+	// stubs/EPComDll.c set through EPCOM_DEVICE_ID and EPCOM_OUTPUT, and with controls checked
+	// for calls from other threads, as .NET does under a debugger.
 	public class LFPUpdateTests : IDisposable
 	{
 		private readonly string oldDirectory = Environment.CurrentDirectory;
@@ -20,6 +21,7 @@ namespace LFPUpdate.Tests
 			Environment.CurrentDirectory = folder;
 			output = Path.Combine(folder, "printer.out");
 			Environment.SetEnvironmentVariable("EPCOM_OUTPUT", output);
+			Control.CheckForIllegalCrossThreadCalls = true;
 		}
 
 		public void Dispose()
@@ -75,13 +77,22 @@ namespace LFPUpdate.Tests
 		[Fact]
 		public void UpgradeShowsWhyItCannotSend()
 		{
-			File.WriteAllText("TConfig.txt", "[missing.bin]\nModel Y2\n");
+			File.WriteAllText("TConfig.txt", "[missing.bin]\nModel Y2\n[fw.bin]\nModel X1\n");
+			File.WriteAllBytes("fw.bin", new byte[10]);
 
 			using (LFPUpgForm form = Upgrade("Model Z9"))
 				Assert.Equal("Model Z9 Name not found in TConfig.txt\r\n", form.Controls["txtBoxErr"].Text);
 			using (LFPUpgForm form = Upgrade("Model Y2"))
 				Assert.Equal("Test file not found\r\n", form.Controls["txtBoxErr"].Text);
 			Assert.False(File.Exists(output));
+
+			// A printer that takes no data: its output folder does not exist.
+			Environment.SetEnvironmentVariable("EPCOM_OUTPUT", Path.Combine(folder, "unplugged", "printer.out"));
+			using (LFPUpgForm form = Upgrade("Model X1"))
+			{
+				Assert.Equal("Printing I/O error\r\n", form.Controls["txtBoxErr"].Text);
+				Assert.NotEqual("Ready", ((StatusStrip)form.Controls["statusStrip1"]).Items["toolStripStatusLabel"].Text);
+			}
 		}
 
 		[Fact]
