@@ -41,7 +41,7 @@ namespace LFPUpdate
 				{
 					if (lineText.IndexOf('[') >= 0 )
 					{	
-						section = (String)lineText.Trim(new char[]{'[', ' ', ']'});
+						section = lineText.Trim(new char[]{'[', ' ', ']'});
 					}
 					else if ((lineText.Length != 0) && (section != ""))
 					{

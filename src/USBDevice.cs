@@ -64,10 +64,10 @@ namespace LFPUpdate
 					// each field's four-character prefix. Field 0 is the manufacturer and field 2
 					// the product name.
 					string[] temp = id.ToString().Split(new char[] {';'});
-					manufacturer = temp[0].ToString().Substring(4);
+					manufacturer = temp[0].Substring(4);
 					if (manufacturer.Equals("EPSON"))
 					{
-						productName = temp[2].ToString().Substring(4);
+						productName = temp[2].Substring(4);
 						m_StylusName = productName;
 					}
 				}
