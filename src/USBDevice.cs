@@ -35,7 +35,6 @@ namespace LFPUpdate
 		public int USBSearch()
 		{
 			string manufacturer = null;
-			string productName = null;
 			int ret = -1;
 
 			try
@@ -63,12 +62,11 @@ namespace LFPUpdate
 					// The device ID is a list of semicolon-separated fields. Substring(4) drops
 					// each field's four-character prefix. Field 0 is the manufacturer and field 2
 					// the product name.
-					string[] temp = id.ToString().Split(new char[] {';'});
-					manufacturer = temp[0].Substring(4);
+					string[] fields = id.ToString().Split(new char[] {';'});
+					manufacturer = fields[0].Substring(4);
 					if (manufacturer.Equals("EPSON"))
 					{
-						productName = temp[2].Substring(4);
-						m_StylusName = productName;
+						m_StylusName = fields[2].Substring(4);
 					}
 				}
 			}
