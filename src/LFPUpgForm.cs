@@ -178,7 +178,7 @@ namespace LFPUpdate
 				// relative path resolves against the current directory.
 				fileFW = table.TTABLE[stylus.NAME].ToString();
 
-				if (System.IO.File.Exists(fileFW) == true)
+				if (System.IO.File.Exists(fileFW))
 				{
 					int iRead = 0;
 					const int BUFFER_SIZE = 4096;
